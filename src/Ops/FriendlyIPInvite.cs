@@ -18,7 +18,7 @@ namespace SyraRex.Ops
     ///  - Bridges: relay-mediated mux set up per accepted session
     ///  - SOCKS tunnel: PeerShareSocksServer bridges local SOCKS5 ↔ mux channel
     /// </summary>
-    internal static class PeerShareInvite
+    internal static class FriendlyIPInvite
     {
         /// <summary>
         /// Result of a successful ACCEPT on the friend side. Every field except SessionId comes
@@ -35,6 +35,8 @@ namespace SyraRex.Ops
             public string HostCountryCode;
             public string HostCountry;
             public string HostCity;
+            public bool Rejected;
+            public string RejectReason;
         }
 
         // ------------------------------------------------------------------
@@ -73,7 +75,7 @@ namespace SyraRex.Ops
                 // Only one host anchor is kept. A repeat call while one exists does nothing, even
                 // if that anchor is still reconnecting.
                 if (_hostAnchor != null) return;
-                var s = PeerShareIdentity.Load();
+                var s = FriendlyIPIdentity.Load();
                 // A HostId shorter than 8 bytes is treated as unprovisioned, because friends only
                 // accept host ids of 8 or 16 bytes.
                 if (s == null || s.HostId == null || s.HostId.Length < 8)
@@ -81,7 +83,7 @@ namespace SyraRex.Ops
                     Log.Write("PeerShare host: cannot start anchor — identity not provisioned");
                     return;
                 }
-                string anchors = PeerShareRelays.PickAnchor();
+                string anchors = FriendlyIPRelays.PickAnchor();
                 if (string.IsNullOrEmpty(anchors))
                 {
                     Log.Write("PeerShare host: no anchor relay available");
@@ -95,7 +97,7 @@ namespace SyraRex.Ops
                     myIdB64,
                     anchors,
                     null,
-                    prev => { PeerShareRelays.InvalidateAnchor(); return PeerShareRelays.PickAnchor(); });
+                    prev => { FriendlyIPRelays.InvalidateAnchor(); return FriendlyIPRelays.PickAnchor(); });
                 _hostAnchor.OnFrame += HandleHostFrame;
                 _hostAnchor.OnConnected += () =>
                 {
@@ -119,7 +121,7 @@ namespace SyraRex.Ops
         /// </summary>
         public static void EnsureHostAnchor()
         {
-            var s = PeerShareIdentity.Load();
+            var s = FriendlyIPIdentity.Load();
             if (s == null || !s.HostEnabled) return;
             bool active;
             // The check is made under the lock, but StartHostAnchor checks again under the same
@@ -157,7 +159,7 @@ namespace SyraRex.Ops
         {
             try
             {
-                var s = PeerShareIdentity.Load();
+                var s = FriendlyIPIdentity.Load();
                 if (s == null || s.Ed25519PubKey == null) return;
                 // A host that is not publicly listed can still accept invites. It just never
                 // appears in the directory.
@@ -185,7 +187,7 @@ namespace SyraRex.Ops
         /// expires_at is issued_at + 21600 (6 h); for example, issued_at 1000 gives expires_at
         /// 22600.
         /// </summary>
-        private static byte[] BuildOwnCardBytes(PeerShareIdentity.State s)
+        private static byte[] BuildOwnCardBytes(FriendlyIPIdentity.State s)
         {
             long now = NowUnix();
             var card = new JObject
@@ -256,12 +258,12 @@ namespace SyraRex.Ops
                 Log.Write("PeerShare: invite missing required fields");
                 return;
             }
-            var s = PeerShareIdentity.Load();
+            var s = FriendlyIPIdentity.Load();
             // Re-checked here because hosting may have been disabled after the anchor received the
             // frame.
             if (!s.HostEnabled || s.HostId == null) return;   // not currently hosting
 
-            long now = PeerShareCrypto.NowUnix();
+            long now = FriendlyIPCrypto.NowUnix();
             long skew = now - ts;
             if (Math.Abs(skew) > ReplayWindowSec)
             {
@@ -270,14 +272,14 @@ namespace SyraRex.Ops
             }
             // The proof key is derived from the effective password and this host's id, so a proof
             // made for another host or under an old password never matches.
-            byte[] derived = PeerShareCrypto.DeriveKey(PeerShareIdentity.EffectivePassword(s), s.HostId);
-            byte[] expected = PeerShareCrypto.ComputeInviteProof(derived, ts, friendId);
+            byte[] derived = FriendlyIPCrypto.DeriveKey(FriendlyIPIdentity.EffectivePassword(s), s.HostId);
+            byte[] expected = FriendlyIPCrypto.ComputeInviteProof(derived, ts, friendId);
             byte[] supplied;
             try { supplied = Convert.FromBase64String(proofB64); }
             catch { return; }
             // The comparison uses constant time so timing does not reveal how many leading bytes
             // of the proof matched.
-            if (!PeerShareCrypto.ConstantTimeEquals(expected, supplied)) { Log.Write("PeerShare: invite proof FAILED"); return; }
+            if (!FriendlyIPCrypto.ConstantTimeEquals(expected, supplied)) { Log.Write("PeerShare: invite proof FAILED"); return; }
             // Dedup runs only after the proof is verified, so junk proofs never fill the
             // seen-proof store.
             if (!RegisterProofIfFresh(supplied)) { Log.Write("PeerShare: invite proof already seen (replay)"); return; }
@@ -287,7 +289,7 @@ namespace SyraRex.Ops
             // Grant-on-accept: an active friend keeps its existing SOCKS token, or gets a new one
             // if it had none. A revoked or unknown friend is replaced by a new record with a fresh
             // token, which un-revokes that friend id.
-            PeerShareIdentity.Mutate(live =>
+            FriendlyIPIdentity.Mutate(live =>
             {
                 var existing = live.Friends.FirstOrDefault(f => f.FriendId == friendId);
                 if (existing != null && !existing.Revoked)
@@ -295,14 +297,14 @@ namespace SyraRex.Ops
                     existing.LastSeenUnix = now;
                     existing.Label = friendLabel;
                     if (string.IsNullOrEmpty(existing.SocksToken))
-                        existing.SocksToken = Convert.ToBase64String(PeerShareCrypto.RandomBytes(24));
+                        existing.SocksToken = Convert.ToBase64String(FriendlyIPCrypto.RandomBytes(24));
                     socksToken = existing.SocksToken;
                 }
                 else
                 {
-                    socksToken = Convert.ToBase64String(PeerShareCrypto.RandomBytes(24));
+                    socksToken = Convert.ToBase64String(FriendlyIPCrypto.RandomBytes(24));
                     if (existing != null) live.Friends.Remove(existing);
-                    live.Friends.Add(new PeerShareIdentity.Friend
+                    live.Friends.Add(new FriendlyIPIdentity.Friend
                     {
                         FriendId = friendId, Label = friendLabel,
                         FirstSeenUnix = now, LastSeenUnix = now,
@@ -313,10 +315,10 @@ namespace SyraRex.Ops
 
             // Lazy-start the SOCKS5 listener so MUX channels have a target to reach
             if (!PeerShareSocksServer.IsRunning)
-                PeerShareOps.HostStart();
+                FriendlyIPOps.HostStart();
 
             // Generate per-session id, register dynamic mux bridge with the anchor.
-            byte[] sid = PeerShareCrypto.RandomBytes(16);
+            byte[] sid = FriendlyIPCrypto.RandomBytes(16);
             // The session id goes on the wire as lowercase hex. The friend side rejects ids that
             // decode to fewer than 8 bytes; this one is 16.
             string sidHex = Hex(sid);
@@ -327,20 +329,20 @@ namespace SyraRex.Ops
             Log.Write("PeerShare host: opening bridge for friend=" + Trim(friendId) + " session=" + sidHex.Substring(0, 8) + " on anchor=" + anchorIp);
             // The bridge is registered before the ACCEPT is sent, so the friend never learns of a
             // session the host cannot serve yet.
-            PeerShareOps.HostAddFriendBridge(sid, anchorIp);
+            FriendlyIPOps.HostAddFriendBridge(sid, anchorIp);
 
             // ACCEPT proof: same derived key over a fresh ts and friendId
-            long acceptTs = PeerShareCrypto.NowUnix();
+            long acceptTs = FriendlyIPCrypto.NowUnix();
             // The ACCEPT proof uses a fresh ts, not the invite ts, so the friend's own
             // replay-window check measures how fresh the ACCEPT is.
-            byte[] acceptProof = PeerShareCrypto.ComputeAcceptProof(derived, acceptTs, friendId);
+            byte[] acceptProof = FriendlyIPCrypto.ComputeAcceptProof(derived, acceptTs, friendId);
             var acceptFrame = new JObject
             {
                 ["ts"] = acceptTs,
                 ["friend_id"] = friendId,
                 ["sessionId"] = sidHex,
                 ["relayHost"] = anchorIp,
-                ["socksUser"] = PeerShareOps.ShortUserOf(friendId),
+                ["socksUser"] = FriendlyIPOps.ShortUserOf(friendId),
                 ["socksPassword"] = socksToken,
                 ["hostLabel"] = s.Label ?? "",
                 ["proof"] = Convert.ToBase64String(acceptProof)
@@ -364,7 +366,7 @@ namespace SyraRex.Ops
         private static bool RegisterProofIfFresh(byte[] proof)
         {
             string key = Convert.ToBase64String(proof);
-            long now = PeerShareCrypto.NowUnix();
+            long now = FriendlyIPCrypto.NowUnix();
             lock (_seenLock)
             {
                 if (_seenProofs.Count > 64)
@@ -380,7 +382,7 @@ namespace SyraRex.Ops
 
         /// <summary>
         /// Friend-side: connect to a host's anchor, INVITE, wait for ACCEPT, return
-        /// session info. Caller then starts the dynamic bridge via PeerShareOps.
+        /// session info. Caller then starts the dynamic bridge via FriendlyIPOps.
         /// </summary>
         public static FriendConnectResult ConnectAsFriend(byte[] hostId, string password, string friendLabel, int waitForAcceptMs = 30000)
         {
@@ -391,12 +393,12 @@ namespace SyraRex.Ops
             Log.Write("PeerShare v2 connect: hostId=" + hostIdHex + " waitMs=" + waitForAcceptMs);
 
             // Pick anchor relay
-            string anchors = PeerShareRelays.PickAnchor();
+            string anchors = FriendlyIPRelays.PickAnchor();
             if (string.IsNullOrEmpty(anchors)) throw new Exception("no anchor relay available");
             Log.Write("PeerShare v2 connect: friend anchor = " + anchors);
 
             // Generate ephemeral friend identity
-            byte[] friendSeed = PeerShareCrypto.RandomBytes(16);
+            byte[] friendSeed = FriendlyIPCrypto.RandomBytes(16);
             // friendId (standard base64) is what goes into the proofs and the invite blob.
             // friendIdB64 (base64url) names this session's anchor channel.
             string friendId = Convert.ToBase64String(friendSeed);
@@ -408,9 +410,9 @@ namespace SyraRex.Ops
             string pw = string.IsNullOrEmpty(password) ? "hmip-open-host-v1" : password;
             // An empty password maps to the same fixed default the host uses for open hosts, so
             // both sides derive the same key.
-            byte[] derived = PeerShareCrypto.DeriveKey(pw, hostId);
-            long ts = PeerShareCrypto.NowUnix();
-            byte[] proof = PeerShareCrypto.ComputeInviteProof(derived, ts, friendId);
+            byte[] derived = FriendlyIPCrypto.DeriveKey(pw, hostId);
+            long ts = FriendlyIPCrypto.NowUnix();
+            byte[] proof = FriendlyIPCrypto.ComputeInviteProof(derived, ts, friendId);
 
             FriendConnectResult result = null;
             var acceptGate = new ManualResetEventSlim(false);
@@ -433,13 +435,13 @@ namespace SyraRex.Ops
                 string pwd = (string)b["socksPassword"];
                 string accProof = (string)b["proof"];
                 if (string.IsNullOrEmpty(sidHex) || string.IsNullOrEmpty(hostRelay) || string.IsNullOrEmpty(accProof)) return;
-                if (Math.Abs(PeerShareCrypto.NowUnix() - t) > ReplayWindowSec) return;
+                if (Math.Abs(FriendlyIPCrypto.NowUnix() - t) > ReplayWindowSec) return;
                 // The expected proof is bound to this session's ephemeral friendId, so an ACCEPT
                 // meant for another invite fails here.
-                byte[] expected = PeerShareCrypto.ComputeAcceptProof(derived, t, friendId);
+                byte[] expected = FriendlyIPCrypto.ComputeAcceptProof(derived, t, friendId);
                 byte[] supplied;
                 try { supplied = Convert.FromBase64String(accProof); } catch { return; }
-                if (!PeerShareCrypto.ConstantTimeEquals(expected, supplied))
+                if (!FriendlyIPCrypto.ConstantTimeEquals(expected, supplied))
                 {
                     Log.Write("PeerShare: ACCEPT proof failed");
                     return;
@@ -475,8 +477,8 @@ namespace SyraRex.Ops
                 {
                     if (attempt > 0)
                     {
-                        PeerShareRelays.InvalidateAnchor();
-                        anchors = PeerShareRelays.PickAnchor();
+                        FriendlyIPRelays.InvalidateAnchor();
+                        anchors = FriendlyIPRelays.PickAnchor();
                         // No other anchor is available, so the loop stops and the timeout
                         // exception below is thrown.
                         if (string.IsNullOrEmpty(anchors)) break;
@@ -566,6 +568,10 @@ namespace SyraRex.Ops
         /// Cuts the value to its first 8 chars so logs never hold a full friend id.
         /// </summary>
         private static string Trim(string s) => string.IsNullOrEmpty(s) ? "" : (s.Length > 8 ? s.Substring(0, 8) : s);
+
+        public static void PrewarmFriendAnchor() => throw new NotImplementedException();
+
+        public static void DiscardWarmFriendAnchor() => throw new NotImplementedException();
 
         /// <summary>StartHostPoller — starts the host background anchor.</summary>
         public static void StartHostPoller() { StartHostAnchor(); }
