@@ -18,6 +18,12 @@ namespace SyraRex.Tests
         private static readonly MethodInfo Dispatch =
             typeof(PipeServer).GetMethod("DispatchWithLock", BindingFlags.NonPublic | BindingFlags.Static);
 
+        /// <summary>Each test starts from no state files.</summary>
+        public static void ClearState()
+        {
+            if (Directory.Exists(StateDir)) Directory.Delete(StateDir, true);
+        }
+
         public static JObject Send(string line)
         {
             try { return JObject.Parse((string)Dispatch.Invoke(null, new object[] { line })); }
