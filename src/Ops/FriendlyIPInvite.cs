@@ -279,7 +279,7 @@ namespace SyraRex.Ops
             catch { return; }
             // The comparison uses constant time so timing does not reveal how many leading bytes
             // of the proof matched.
-            if (!FriendlyIPCrypto.ConstantTimeEquals(expected, supplied)) { Log.Write("PeerShare: invite proof FAILED"); return; }
+            if (!FriendlyIPCrypto.ConstantTimeEquals(expected, supplied)) { Log.Write("PeerShare: invite proof FAILED"); Reject(friendId, "wrong password"); return; }
             // Dedup runs only after the proof is verified, so junk proofs never fill the
             // seen-proof store.
             if (!RegisterProofIfFresh(supplied)) { Log.Write("PeerShare: invite proof already seen (replay)"); return; }
@@ -359,6 +359,23 @@ namespace SyraRex.Ops
         }
 
         /// <summary>
+        /// Tells the friend through the relay why its invite is refused, so its wait ends at once.
+        /// </summary>
+        private static void Reject(string friendId, string reason)
+        {
+            string anchorIp = HostAnchorIp;
+            if (string.IsNullOrEmpty(anchorIp)) return;
+            int code = PeerShareRelayHttpClient.AcceptV2(anchorIp, new JObject
+            {
+                ["ts"] = FriendlyIPCrypto.NowUnix(),
+                ["friend_id"] = friendId,
+                ["rejected"] = true,
+                ["reason"] = reason
+            });
+            Log.Write("PeerShare REJECT v2 → " + anchorIp + " status=" + code);
+        }
+
+        /// <summary>
         /// Returns false when this proof has already been stored and not yet evicted. Expired
         /// entries are swept only when there are more than 64, so the store can hold up to 64 stale
         /// keys.
@@ -397,8 +414,9 @@ namespace SyraRex.Ops
             if (string.IsNullOrEmpty(anchors)) throw new Exception("no anchor relay available");
             Log.Write("PeerShare v2 connect: friend anchor = " + anchors);
 
-            // Generate ephemeral friend identity
-            byte[] friendSeed = FriendlyIPCrypto.RandomBytes(16);
+            // Generate ephemeral friend identity, or take the prewarmed anchor's
+            PeerShareAnchorChannel warm = TakeWarmFriendAnchor(out byte[] warmSeed);
+            byte[] friendSeed = warm != null ? warmSeed : FriendlyIPCrypto.RandomBytes(16);
             // friendId (standard base64) is what goes into the proofs and the invite blob.
             // friendIdB64 (base64url) names this session's anchor channel.
             string friendId = Convert.ToBase64String(friendSeed);
@@ -426,7 +444,14 @@ namespace SyraRex.Ops
                 if (string.IsNullOrEmpty(blobStr)) return;
                 JObject b;
                 try { b = JObject.Parse(blobStr); } catch { return; }
-                // The handler runs on the anchor thread. It ignores frames it cannot verify, so a
+                // A refusal ends the wait with its reason.
+                if ((bool?)b["rejected"] == true)
+                {
+                    result = new FriendConnectResult { Rejected = true, RejectReason = (string)b["reason"] };
+                    acceptGate.Set();
+                    return;
+                }
+                // The handler runs on the anchor thread. It ignores ACCEPTs it cannot verify, so a
                 // bad ACCEPT never releases the waiting caller.
                 long t = (long?)b["ts"] ?? 0;
                 string sidHex = (string)b["sessionId"];
@@ -469,6 +494,12 @@ namespace SyraRex.Ops
             // Try the picked anchor first; if it fails to come up, invalidate it
             // and retry once with another anchor.
             PeerShareAnchorChannel anchorChannel = null;
+            if (warm != null)
+            {
+                warm.OnFrame += frameHandler;
+                anchorChannel = warm;
+                anchors = warm.AnchorIp;
+            }
             try
             {
                 // At most two anchors are tried, each given 8 s to connect, so the worst case
@@ -569,9 +600,52 @@ namespace SyraRex.Ops
         /// </summary>
         private static string Trim(string s) => string.IsNullOrEmpty(s) ? "" : (s.Length > 8 ? s.Substring(0, 8) : s);
 
-        public static void PrewarmFriendAnchor() => throw new NotImplementedException();
+        // ------------------------------------------------------------------
+        // Prewarmed friend anchor: opened ahead of a connect, used by it when up.
+        // ------------------------------------------------------------------
 
-        public static void DiscardWarmFriendAnchor() => throw new NotImplementedException();
+        private static PeerShareAnchorChannel _warmFriend;
+        private static byte[] _warmFriendSeed;
+        private static readonly object _warmLock = new object();
+
+        public static void PrewarmFriendAnchor()
+        {
+            lock (_warmLock)
+            {
+                if (_warmFriend != null) return;
+                string anchor = FriendlyIPRelays.PickAnchor();
+                if (string.IsNullOrEmpty(anchor)) throw new Exception("no anchor relay available");
+                _warmFriendSeed = FriendlyIPCrypto.RandomBytes(16);
+                _warmFriend = new PeerShareAnchorChannel(
+                    PeerShareAnchorChannel.Role.Friend,
+                    PeerShareEd25519.Base64UrlEncode(_warmFriendSeed),
+                    anchor,
+                    ComputeDirectoryTopicB64(),
+                    null);
+                _warmFriend.Start();
+                Log.Write("PeerShare friend anchor: prewarming → " + anchor);
+            }
+        }
+
+        public static void DiscardWarmFriendAnchor()
+        {
+            TakeWarmFriendAnchor(out _)?.Dispose();
+        }
+
+        /// <summary>Takes the prewarmed anchor with its seed; null, and the anchor closed, when it isn't up.</summary>
+        private static PeerShareAnchorChannel TakeWarmFriendAnchor(out byte[] seed)
+        {
+            lock (_warmLock)
+            {
+                var ch = _warmFriend;
+                seed = _warmFriendSeed;
+                _warmFriend = null;
+                _warmFriendSeed = null;
+                if (ch == null || ch.IsConnected) return ch;
+                ch.Dispose();
+                return null;
+            }
+        }
 
         /// <summary>StartHostPoller — starts the host background anchor.</summary>
         public static void StartHostPoller() { StartHostAnchor(); }
