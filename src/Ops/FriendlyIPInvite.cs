@@ -150,12 +150,18 @@ namespace SyraRex.Ops
             get { lock (_hostAnchorLock) return _hostAnchor == null ? null : _hostAnchor.AnchorIp; }
         }
 
+        /// <summary>True while the host anchor channel is connected to its relay.</summary>
+        public static bool HostAnchorUp
+        {
+            get { lock (_hostAnchorLock) return _hostAnchor != null && _hostAnchor.IsConnected; }
+        }
+
         /// <summary>
         /// Publish our identity card to the directory (called whenever the host anchor
         /// channel comes up, so friends see us + our preferred anchor immediately).
         /// Idempotent — the card carries a 6h expiry.
         /// </summary>
-        private static void RepublishOwnCard(string anchorIp)
+        internal static void RepublishOwnCard(string anchorIp)
         {
             try
             {
@@ -212,7 +218,7 @@ namespace SyraRex.Ops
         /// Host and friend must hash the same fixed string to meet on one topic. Only the first 20
         /// of the 32 SHA-256 bytes are used.
         /// </summary>
-        private static string ComputeDirectoryTopicB64()
+        internal static string ComputeDirectoryTopicB64()
         {
             // DIRECTORY_TOPIC = sha256("hmip-peershare:directory:v1")[0:20]
             using (var sha = SHA256.Create())

@@ -1,18 +1,21 @@
 #!/usr/bin/env python3
 """Stand-in for a FriendlyIP relay, whose real servers can't be had here (../shared/relay.md).
 
-Plain HTTP API on port 8480 and anchor/bridge channels on port 8481, on the one address given;
-run one per loopback address (127.0.0.1, 127.0.0.2, ...) to have several candidates.
+Plain HTTP API (invite, accept, publish, cards, whoami) on port 8480 and anchor/bridge channels
+on port 8481, on the one address given; run one per loopback address (127.0.0.1, 127.0.0.2, ...)
+to have several candidates.
 
     python3 stubs/relay/relay.py 127.0.0.1 [--country-code CC] [--country NAME] [--city NAME]
 """
 import argparse
+import base64
 import json
 import socket
 import socketserver
 import threading
+import time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from urllib.parse import urlparse
+from urllib.parse import parse_qs, urlparse
 
 HTTP_PORT, CHANNEL_PORT = 8480, 8481
 PING_SEC = 20
@@ -20,6 +23,7 @@ GEO = {}
 lock = threading.Lock()
 anchors = {}  # (role, base64url id) -> Anchor
 bridges = {}  # sid -> the side waiting for its pair
+cards = {}  # topic -> {peer_id: card entry}, the newest per peer
 
 
 def compact(obj):
@@ -39,6 +43,28 @@ class Anchor:
     def send(self, obj):
         with self.wlock:
             self.sock.sendall((compact(obj) + "\n").encode())
+
+
+def publish(frame):
+    """Keeps the card until its expires_at; a missing field or an unreadable card is a 400."""
+    fields = [frame.get(k) for k in ("topic", "peer_id", "card", "sig")]
+    if not all(isinstance(f, str) and f for f in fields):
+        return 400
+    topic, peer_id, card, sig = fields
+    try:
+        expires = int(json.loads(base64.urlsafe_b64decode(card + "=" * (-len(card) % 4)))["expires_at"])
+    except (ValueError, KeyError, TypeError):
+        return 400
+    with lock:
+        cards.setdefault(topic, {})[peer_id] = dict(peer_id=peer_id, card=card, sig=sig, expires_at=expires)
+    return 200
+
+
+def unexpired(topic):
+    now = time.time()
+    with lock:
+        kept = [c for c in cards.get(topic, {}).values() if c["expires_at"] > now]
+    return [dict(peer_id=c["peer_id"], card=c["card"], sig=c["sig"]) for c in kept]
 
 
 def deliver(role, ident, kind, body):
@@ -73,12 +99,17 @@ class Http(BaseHTTPRequestHandler):
             self.reply(deliver("host", frame.get("host_id"), "invite", body))
         elif path == "/v2/accept":
             self.reply(deliver("friend", frame.get("friend_id"), "accept", body))
+        elif path == "/v2/publish":
+            self.reply(publish(frame))
         else:
             self.reply(404)
 
     def do_GET(self):
-        if urlparse(self.path).path == "/v2/whoami":
+        url = urlparse(self.path)
+        if url.path == "/v2/whoami":
             self.reply(200, dict(ip=self.client_address[0], **GEO))
+        elif url.path == "/v2/cards":
+            self.reply(200, {"cards": unexpired(parse_qs(url.query).get("topic", [""])[0])})
         else:
             self.reply(404)
 
