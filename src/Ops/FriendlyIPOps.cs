@@ -193,51 +193,8 @@ namespace SyraRex.Ops
             {
                 TcpClient app;
                 try { app = session.Listener.AcceptTcpClient(); } catch { return; }
-                new Thread(() => ServeFriendApp(session, app)) { IsBackground = true, Name = "FriendlyIP-FriendConn" }.Start();
+                new Thread(() => PeerShareSocksServer.ServeThrough(app, session.Mux.OpenChannel, session.Config.SocksUser, session.Config.SocksPassword, "FriendlyIP friend")) { IsBackground = true, Name = "FriendlyIP-FriendConn" }.Start();
             }
-        }
-
-        /// <summary>
-        /// Answers the app's SOCKS5 greeting here, logs in to the host's SOCKS server on a new mux
-        /// channel, then joins the two, so the app's request goes to the host.
-        /// </summary>
-        private static void ServeFriendApp(FriendSession session, TcpClient app)
-        {
-            MuxChannel ch = null;
-            try
-            {
-                NetworkStream a = app.GetStream();
-                byte[] greeting = PeerShareSocksServer.ReadExact(a, 2);
-                if (greeting[0] != 5) return;
-                PeerShareSocksServer.ReadExact(a, greeting[1]);
-                ch = session.Mux.OpenChannel();
-                bool ok = SocksLogin(ch, session.Config.SocksUser, session.Config.SocksPassword);
-                a.Write(new byte[] { 5, (byte)(ok ? 0 : 0xFF) }, 0, 2);
-                if (!ok) { Log.Write("FriendlyIP friend: the host refused the SOCKS login"); return; }
-                PeerShareSocksServer.Join(a, ch);
-            }
-            catch (Exception ex) { Log.Write("FriendlyIP friend connection: " + ex.Message); }
-            finally
-            {
-                ch?.Dispose();
-                app.Close();
-            }
-        }
-
-        private static bool SocksLogin(Stream s, string user, string pass)
-        {
-            s.Write(new byte[] { 5, 1, 2 }, 0, 3);
-            if (PeerShareSocksServer.ReadExact(s, 2)[1] != 2) return false;
-            byte[] u = Encoding.UTF8.GetBytes(user ?? "");
-            byte[] p = Encoding.UTF8.GetBytes(pass ?? "");
-            var req = new byte[3 + u.Length + p.Length];
-            req[0] = 1;
-            req[1] = (byte)u.Length;
-            Buffer.BlockCopy(u, 0, req, 2, u.Length);
-            req[2 + u.Length] = (byte)p.Length;
-            Buffer.BlockCopy(p, 0, req, 3 + u.Length, p.Length);
-            s.Write(req, 0, req.Length);
-            return PeerShareSocksServer.ReadExact(s, 2)[1] == 0;
         }
 
         /// <summary>

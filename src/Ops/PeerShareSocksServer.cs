@@ -123,6 +123,50 @@ namespace SyraRex.Ops
             return false;
         }
 
+        /// <summary>
+        /// Serves a local app's SOCKS5 connection through an upstream SOCKS5 server: answers the
+        /// app's greeting here, logs in upstream with user and password, then joins the two, so the
+        /// app's request goes upstream.
+        /// </summary>
+        internal static void ServeThrough(TcpClient app, Func<Stream> openUpstream, string user, string pass, string who)
+        {
+            Stream up = null;
+            try
+            {
+                NetworkStream a = app.GetStream();
+                byte[] greeting = ReadExact(a, 2);
+                if (greeting[0] != 5) return;
+                ReadExact(a, greeting[1]);
+                up = openUpstream();
+                bool ok = Login(up, user, pass);
+                a.Write(new byte[] { 5, (byte)(ok ? 0 : 0xFF) }, 0, 2);
+                if (!ok) { Log.Write(who + ": the upstream refused the SOCKS login"); return; }
+                Join(a, up);
+            }
+            catch (Exception ex) { Log.Write(who + " connection: " + ex.Message); }
+            finally
+            {
+                up?.Dispose();
+                app.Close();
+            }
+        }
+
+        private static bool Login(Stream s, string user, string pass)
+        {
+            s.Write(new byte[] { 5, 1, 2 }, 0, 3);
+            if (ReadExact(s, 2)[1] != 2) return false;
+            byte[] u = Encoding.UTF8.GetBytes(user ?? "");
+            byte[] p = Encoding.UTF8.GetBytes(pass ?? "");
+            var req = new byte[3 + u.Length + p.Length];
+            req[0] = 1;
+            req[1] = (byte)u.Length;
+            Buffer.BlockCopy(u, 0, req, 2, u.Length);
+            req[2 + u.Length] = (byte)p.Length;
+            Buffer.BlockCopy(p, 0, req, 3 + u.Length, p.Length);
+            s.Write(req, 0, req.Length);
+            return ReadExact(s, 2)[1] == 0;
+        }
+
         /// <summary>A reply with the given code and an empty IPv4 bound address.</summary>
         private static void Reply(Stream s, byte code) => s.Write(new byte[] { 5, code, 0, 1, 0, 0, 0, 0, 0, 0 }, 0, 10);
 

@@ -32,27 +32,31 @@ namespace SyraRex.Ops
         /// A present file with the wrong size or hash counts as absent, so EnsurePresent will
         /// replace it.
         /// </summary>
-        public static bool IsPresent()
+        public static bool IsPresent() => IsPresent(WsTunnelExe, ExpectedSize, ExpectedSha256);
+
+        internal static bool IsPresent(string exe, long expectedSize, string expectedSha256)
         {
             try {
-                if (!File.Exists(WsTunnelExe)) return false;
-                FileInfo fi = new FileInfo(WsTunnelExe);
-                if (fi.Length != ExpectedSize) return false;
-                return string.Equals(Sha256(WsTunnelExe), ExpectedSha256,
+                if (!File.Exists(exe)) return false;
+                FileInfo fi = new FileInfo(exe);
+                if (fi.Length != expectedSize) return false;
+                return string.Equals(Sha256(exe), expectedSha256,
                                      StringComparison.OrdinalIgnoreCase);
             } catch { return false; }
         }
 
         // Blocking.
-        public static void EnsurePresent()
+        public static void EnsurePresent() => EnsurePresent(DownloadUrl, WsTunnelExe, ExpectedSize, ExpectedSha256);
+
+        internal static void EnsurePresent(string downloadUrl, string exe, long expectedSize, string expectedSha256)
         {
-            if (IsPresent()) return;
+            if (IsPresent(exe, expectedSize, expectedSha256)) return;
             // 12288 is the Tls13 flag value, which has no named member in .NET Framework 4.5. This
             // assignment changes the process-wide setting.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)12288;
-            string tmp = WsTunnelExe + ".download";
+            string tmp = exe + ".download";
             try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(DownloadUrl);
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(downloadUrl);
             req.Method = "GET";
             req.Timeout = 30000;
             req.ReadWriteTimeout = 30000;
@@ -64,25 +68,25 @@ namespace SyraRex.Ops
                     throw new Exception("download failed HTTP " + ((int)resp.StatusCode));
                 using (Stream s = resp.GetResponseStream())
                 using (FileStream f = File.Create(tmp)) {
-                    // The whole body is written to the ".download" temporary file; wstunnel.exe is
+                    // The whole body is written to the ".download" temporary file; the binary is
                     // only replaced after both checks pass.
                     s.CopyTo(f);
                 }
             }
             long got = new FileInfo(tmp).Length;
-            if (got != ExpectedSize) {
+            if (got != expectedSize) {
                 try { File.Delete(tmp); } catch { }
-                throw new Exception("downloaded size " + got + " expected " + ExpectedSize);
+                throw new Exception("downloaded size " + got + " expected " + expectedSize);
             }
-            if (!string.Equals(Sha256(tmp), ExpectedSha256, StringComparison.OrdinalIgnoreCase)) {
+            if (!string.Equals(Sha256(tmp), expectedSha256, StringComparison.OrdinalIgnoreCase)) {
                 try { File.Delete(tmp); } catch { }
                 throw new Exception("hash mismatch");
             }
             // A failure to delete the old file is ignored, but File.Move then throws because the
             // destination still exists.
-            try { if (File.Exists(WsTunnelExe)) File.Delete(WsTunnelExe); } catch { }
-            File.Move(tmp, WsTunnelExe);
-            Log.Write("wstunnel.exe downloaded + verified");
+            try { if (File.Exists(exe)) File.Delete(exe); } catch { }
+            File.Move(tmp, exe);
+            Log.Write(Path.GetFileName(exe) + " downloaded + verified");
         }
 
         private static string Sha256(string path)
