@@ -146,24 +146,25 @@ uint32_t FwpmTransactionAbort0(void *handle) {
     return 0;
 }
 
-uint32_t FwpmProviderAdd0(void *handle, const PROVIDER *p, const void *sd) {
-    (void)handle; (void)sd;
+/* Providers and sublayers are kept by key alone. */
+static uint32_t add_key(GUID *list, int *n, const GUID *key) {
     uint32_t rc = 0;
     pthread_mutex_lock(&mu);
-    if (holds(store.providers, store.nProviders, &p->key)) rc = FWP_E_ALREADY_EXISTS;
-    else store.providers[store.nProviders++] = p->key;
+    if (holds(list, *n, key)) rc = FWP_E_ALREADY_EXISTS;
+    else if (*n == 64) rc = E_INVALIDARG;
+    else list[(*n)++] = *key;
     pthread_mutex_unlock(&mu);
     return rc;
 }
 
+uint32_t FwpmProviderAdd0(void *handle, const PROVIDER *p, const void *sd) {
+    (void)handle; (void)sd;
+    return add_key(store.providers, &store.nProviders, &p->key);
+}
+
 uint32_t FwpmSubLayerAdd0(void *handle, const SUBLAYER *s, const void *sd) {
     (void)handle; (void)sd;
-    uint32_t rc = 0;
-    pthread_mutex_lock(&mu);
-    if (holds(store.subLayers, store.nSubLayers, &s->key)) rc = FWP_E_ALREADY_EXISTS;
-    else store.subLayers[store.nSubLayers++] = s->key;
-    pthread_mutex_unlock(&mu);
-    return rc;
+    return add_key(store.subLayers, &store.nSubLayers, &s->key);
 }
 
 uint32_t FwpmFilterAdd0(void *handle, const FILTER *filter, const void *sd, uint64_t *id) {
