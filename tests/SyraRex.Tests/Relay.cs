@@ -19,12 +19,12 @@ namespace SyraRex.Tests
             _process = Process.Start(new ProcessStartInfo("python3",
                 "\"" + Path.Combine(dir, "stubs", "relay", "relay.py") + "\" " + Host + " --country-code NL --country Netherlands --city Amsterdam")
             { UseShellExecute = false });
-            for (int i = 0; i < 100; i++)
+            for (int i = 0; i < 100 && !_process.HasExited; i++)
             {
                 try { using (new TcpClient(Host, 8481)) return; }
                 catch (SocketException) { Thread.Sleep(100); }
             }
-            throw new Exception("relay stand-in did not start");
+            throw new Exception("relay stand-in did not start (are its ports taken?)");
         }
 
         public void Dispose()
