@@ -576,7 +576,7 @@ namespace SyraRex.Ops
         private static long NowUnix() =>
             (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
 
-        private static string Hex(byte[] b)
+        internal static string Hex(byte[] b)
         {
             var sb = new StringBuilder(b.Length * 2);
             for (int i = 0; i < b.Length; i++) sb.Append(b[i].ToString("x2"));

@@ -94,7 +94,7 @@ namespace SyraRex.Ops
         /// </summary>
         public static void HostAddFriendBridge(byte[] sessionId, string anchorIp)
         {
-            string sidHex = Hex(sessionId);
+            string sidHex = FriendlyIPInvite.Hex(sessionId);
             new Thread(() =>
             {
                 try
@@ -134,7 +134,7 @@ namespace SyraRex.Ops
         public static string ShortUserOf(string friendId)
         {
             using (var sha = SHA256.Create())
-                return "f" + Hex(sha.ComputeHash(Encoding.UTF8.GetBytes(friendId ?? ""))).Substring(0, 15);
+                return "f" + FriendlyIPInvite.Hex(sha.ComputeHash(Encoding.UTF8.GetBytes(friendId ?? ""))).Substring(0, 15);
         }
 
         /// <summary>
@@ -144,7 +144,7 @@ namespace SyraRex.Ops
         public static void FriendStart(FriendConfig config)
         {
             FriendStop();
-            PeerShareMux mux = OpenBridge(config.RelayHost, Hex(config.SessionId), "friend", true);
+            PeerShareMux mux = OpenBridge(config.RelayHost, FriendlyIPInvite.Hex(config.SessionId), "friend", true);
             var listener = new TcpListener(IPAddress.Loopback, FriendSocksPort);
             try { listener.Start(); }
             catch { mux.Dispose(); throw; }
@@ -230,13 +230,6 @@ namespace SyraRex.Ops
                 tcp.Close();
                 throw;
             }
-        }
-
-        private static string Hex(byte[] b)
-        {
-            var sb = new StringBuilder(b.Length * 2);
-            foreach (byte x in b) sb.Append(x.ToString("x2"));
-            return sb.ToString();
         }
     }
 }

@@ -109,6 +109,15 @@ uint32_t FwpmEngineOpen0(const void *server, uint32_t authn, void *identity, con
 
 uint32_t FwpmEngineClose0(void *handle) { (void)handle; return 0; }
 
+/* Frees the filters of one store that the other no longer holds. */
+static void free_missing(const STORE *from, const STORE *kept) {
+    for (int i = 0; i < from->nFilters; i++) {
+        int held = 0;
+        for (int j = 0; j < kept->nFilters && !held; j++) held = kept->filters[j] == from->filters[i];
+        if (!held) free(from->filters[i]);
+    }
+}
+
 uint32_t FwpmTransactionBegin0(void *handle, uint32_t flags) {
     (void)handle; (void)flags;
     pthread_mutex_lock(&mu);
@@ -122,11 +131,7 @@ uint32_t FwpmTransactionCommit0(void *handle) {
     (void)handle;
     pthread_mutex_lock(&mu);
     /* Filters deleted in the transaction are freed only now that no abort can bring them back. */
-    for (int i = 0; i < before.nFilters; i++) {
-        int kept = 0;
-        for (int j = 0; j < store.nFilters && !kept; j++) kept = store.filters[j] == before.filters[i];
-        if (!kept) free(before.filters[i]);
-    }
+    free_missing(&before, &store);
     inTransaction = 0;
     pthread_mutex_unlock(&mu);
     return 0;
@@ -135,11 +140,7 @@ uint32_t FwpmTransactionCommit0(void *handle) {
 uint32_t FwpmTransactionAbort0(void *handle) {
     (void)handle;
     pthread_mutex_lock(&mu);
-    for (int i = 0; i < store.nFilters; i++) {
-        int old = 0;
-        for (int j = 0; j < before.nFilters && !old; j++) old = before.filters[j] == store.filters[i];
-        if (!old) free(store.filters[i]);
-    }
+    free_missing(&store, &before);
     store = before;
     inTransaction = 0;
     pthread_mutex_unlock(&mu);
