@@ -48,14 +48,6 @@ namespace SyraRex.Tests
         private static JObject Connect(string hostIdBase64, string password) =>
             Service.Send(new { cmd = "peer-friend-connect", hostIdBase64, password, label = "pal" });
 
-        private static byte[] ReadExact(NetworkStream s, int n)
-        {
-            var b = new byte[n];
-            for (int off = 0, got; off < n; off += got)
-                if ((got = s.Read(b, off, n - off)) <= 0) throw new System.IO.EndOfStreamException();
-            return b;
-        }
-
         /// <summary>An app's SOCKS5 greeting on the friend's port; the method byte of the answer.</summary>
         private static byte Greet(out TcpClient client)
         {
@@ -63,7 +55,7 @@ namespace SyraRex.Tests
             var s = client.GetStream();
             s.ReadTimeout = 10000;
             s.Write(new byte[] { 5, 1, 0 }, 0, 3);
-            return ReadExact(s, 2)[1];
+            return PeerShareSocksServer.ReadExact(s, 2)[1];
         }
 
         [Fact]
@@ -95,10 +87,10 @@ namespace SyraRex.Tests
                 var s = app.GetStream();
                 int port = ((IPEndPoint)echo.LocalEndpoint).Port;
                 s.Write(new byte[] { 5, 1, 0, 1, 127, 0, 0, 1, (byte)(port >> 8), (byte)port }, 0, 10);
-                Assert.Equal(0, ReadExact(s, 10)[1]);
+                Assert.Equal(0, PeerShareSocksServer.ReadExact(s, 10)[1]);
                 byte[] hello = Encoding.ASCII.GetBytes("hello through the host");
                 s.Write(hello, 0, hello.Length);
-                Assert.Equal(hello, ReadExact(s, hello.Length));
+                Assert.Equal(hello, PeerShareSocksServer.ReadExact(s, hello.Length));
             }
             echo.Stop();
 

@@ -14,10 +14,8 @@ namespace SyraRex.Tests
 
         public Relay()
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir);
             _process = Process.Start(new ProcessStartInfo("python3",
-                "\"" + Path.Combine(dir, "stubs", "relay", "relay.py") + "\" " + Host + " --country-code NL --country Netherlands --city Amsterdam")
+                "\"" + Service.Stub("relay", "relay.py") + "\" " + Host + " --country-code NL --country Netherlands --city Amsterdam")
             { UseShellExecute = false });
             for (int i = 0; i < 100 && !_process.HasExited; i++)
             {

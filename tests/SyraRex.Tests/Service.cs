@@ -18,6 +18,14 @@ namespace SyraRex.Tests
         private static readonly MethodInfo Dispatch =
             typeof(PipeServer).GetMethod("DispatchWithLock", BindingFlags.NonPublic | BindingFlags.Static);
 
+        /// <summary>A file of the repository's stubs/ folder.</summary>
+        public static string Stub(params string[] path)
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir);
+            return Path.Combine(dir, "stubs", Path.Combine(path));
+        }
+
         /// <summary>Each test starts from no state files.</summary>
         public static void ClearState()
         {
