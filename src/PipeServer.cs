@@ -133,9 +133,11 @@ namespace SyraRex
         {
             FriendlyIPIdentity.Mutate(s =>
             {
+                bool fresh = (s.HostId == null || s.Ed25519PubKey == null);
                 FriendlyIPIdentity.EnsureProvisioned(s);
-                // A hosting device with a provisioned identity is listed publicly.
-                if (s.HostEnabled && s.Ed25519PubKey != null && !s.PublicListed)
+                // As in peer-host-enable, only a hosting device's first-time identity is listed
+                // publicly, so a publish-off survives a restart.
+                if (s.HostEnabled && fresh && !s.PublicListed)
                     s.PublicListed = true;
             });
             var state = FriendlyIPIdentity.Load();

@@ -184,28 +184,27 @@ namespace SyraRex.Ops
 
         /// <summary>
         /// The config holds a private key, so inheritance is cut and only SYSTEM and Administrators
-        /// get access. If the ACL step fails, it is only logged; the file stays written with its
-        /// inherited permissions.
+        /// get access. An existing file gets that ACL before it is emptied and a new one is made
+        /// under it; if the ACL step fails, it throws with nothing written.
         /// </summary>
         private static void WriteSecure(string path, string content)
         {
-            // UTF-8 is written without a BOM so the config file starts directly with
-            // "[Interface]".
-            File.WriteAllText(path, content, new UTF8Encoding(false));
-            try
+            var sec = new FileSecurity();
+            sec.SetAccessRuleProtection(true, false);
+            var sysSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+            var adminSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+            sec.SetOwner(adminSid);
+            sec.AddAccessRule(new FileSystemAccessRule(sysSid, FileSystemRights.FullControl, AccessControlType.Allow));
+            sec.AddAccessRule(new FileSystemAccessRule(adminSid, FileSystemRights.FullControl, AccessControlType.Allow));
+            if (File.Exists(path))
             {
-                var sec = new FileSecurity();
-                sec.SetAccessRuleProtection(true, false);
-                var sysSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-                var adminSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-                sec.SetOwner(adminSid);
-                sec.AddAccessRule(new FileSystemAccessRule(sysSid, FileSystemRights.FullControl, AccessControlType.Allow));
-                sec.AddAccessRule(new FileSystemAccessRule(adminSid, FileSystemRights.FullControl, AccessControlType.Allow));
                 File.SetAccessControl(path, sec);
             }
-            catch (Exception ex)
+            // UTF-8 is written without a BOM so the config file starts directly with
+            // "[Interface]".
+            using (var w = new StreamWriter(File.Create(path, 4096, FileOptions.None, sec), new UTF8Encoding(false)))
             {
-                Log.Write("FriendlyIPWg WriteSecure ACL: " + ex.Message);
+                w.Write(content);
             }
         }
 

@@ -94,7 +94,9 @@ namespace SyraRex.Ops
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(StatePath));
-                File.WriteAllText(StatePath, obj.ToString(Formatting.None));
+                // The file holds the host's private key, so it gets the tunnel config's restricted
+                // ACL.
+                WgOps.WriteSecure(StatePath, obj.ToString(Formatting.None));
             }
             catch (Exception ex)
             {

@@ -67,6 +67,9 @@ namespace SyraRex.Ops
                         catch { }
                         return false;
                     }
+                    // The timed wait can return before the last output events have run; this
+                    // one waits for them.
+                    p.WaitForExit();
                     return p.ExitCode == 0 && sb.ToString().IndexOf("Rule Name", StringComparison.OrdinalIgnoreCase) >= 0;
                 }
             }

@@ -172,6 +172,20 @@ namespace SyraRex.Ops
             return s.Substring(0, slash);
         }
 
+        // wg syncconf takes only wg's own keys and rejects the tunnel service's Address, DNS and
+        // the like, so the file it reads drops those lines, as `wg-quick strip` does.
+        private static readonly string[] WgQuickKeys = { "Address", "DNS", "MTU", "Table", "PreUp", "PostUp", "PreDown", "PostDown", "SaveConfig" };
+        private static string StripForSyncconf(string conf)
+        {
+            StringBuilder sb = new StringBuilder();
+            foreach (string line in conf.Split('\n')) {
+                int eq = line.IndexOf('=');
+                string key = eq > 0 ? line.Substring(0, eq).Trim() : "";
+                if (!Array.Exists(WgQuickKeys, k => k.Equals(key, StringComparison.OrdinalIgnoreCase))) sb.Append(line).Append('\n');
+            }
+            return sb.ToString();
+        }
+
         // Same Address → live `wg syncconf`; the adapter and its WFP filters
         // keep running. New Address → returns false so the caller falls back
         // to a full tear-down + re-install.
@@ -209,7 +223,7 @@ namespace SyraRex.Ops
             // replaced after wg.exe accepts the new one.
             string tmp = ConfigPath + ".swap";
             try {
-                WriteSecure(tmp, conf);
+                WriteSecure(tmp, StripForSyncconf(conf));
                 ProcessStartInfo psi = new ProcessStartInfo(wg, "syncconf " + TunnelName + " \"" + tmp + "\"");
                 psi.UseShellExecute = false;
                 psi.RedirectStandardOutput = true;
@@ -237,8 +251,9 @@ namespace SyraRex.Ops
                 // Persist the new conf at its canonical path so a future Stop()
                 // / hard reconfigure sees the right file.
                 try {
-                    // WriteSecure afterwards reapplies the restricted ACL, since File.Copy carries
-                    // the temporary file's ACL to the destination rather than the prior one.
+                    // WriteSecure afterwards writes the whole config, Address and DNS included,
+                    // and reapplies the restricted ACL, since File.Copy carries the temporary
+                    // file's ACL to the destination rather than the prior one.
                     File.Copy(tmp, ConfigPath, true);
                     WriteSecure(ConfigPath, conf);
                 } catch (Exception pex) { Log.Write("swap: persist conf: " + pex.Message); }
@@ -317,7 +332,7 @@ namespace SyraRex.Ops
 
             string tmp = ConfigPath + ".idle";
             try {
-                WriteSecure(tmp, junkConf);
+                WriteSecure(tmp, StripForSyncconf(junkConf));
                 ProcessStartInfo psi = new ProcessStartInfo(wg, "syncconf " + TunnelName + " \"" + tmp + "\"");
                 psi.UseShellExecute = false;
                 psi.RedirectStandardOutput = true;
@@ -370,26 +385,24 @@ namespace SyraRex.Ops
 
         /// <summary>
         /// Owner becomes Administrators; inheritance is cut and only SYSTEM and Administrators get
-        /// Full Control. The content is written first under inherited ACLs, and an ACL failure is
-        /// logged only, leaving the file readable with those inherited rights.
+        /// Full Control. An existing file gets that ACL before it is emptied and a new one is made
+        /// under it, so the content is never on disk with inherited rights; an ACL failure throws
+        /// with nothing written.
         /// </summary>
-        private static void WriteSecure(string path, string content)
+        internal static void WriteSecure(string path, string content)
         {
+            FileSecurity sec = new FileSecurity();
+            sec.SetAccessRuleProtection(true, false);
+            SecurityIdentifier sysSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+            SecurityIdentifier adminSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+            sec.SetOwner(adminSid);
+            sec.AddAccessRule(new FileSystemAccessRule(sysSid, FileSystemRights.FullControl, AccessControlType.Allow));
+            sec.AddAccessRule(new FileSystemAccessRule(adminSid, FileSystemRights.FullControl, AccessControlType.Allow));
+            if (File.Exists(path)) File.SetAccessControl(path, sec);
             // UTF-8 without BOM, because a BOM in front of "[Interface]" would break the config's
             // first section header.
-            File.WriteAllText(path, content, new UTF8Encoding(false));
-            try {
-                FileSecurity sec = new FileSecurity();
-                sec.SetAccessRuleProtection(true, false);
-                SecurityIdentifier sysSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-                SecurityIdentifier adminSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-                sec.SetOwner(adminSid);
-                sec.AddAccessRule(new FileSystemAccessRule(sysSid, FileSystemRights.FullControl, AccessControlType.Allow));
-                sec.AddAccessRule(new FileSystemAccessRule(adminSid, FileSystemRights.FullControl, AccessControlType.Allow));
-                File.SetAccessControl(path, sec);
-            } catch (Exception ex) {
-                Log.Write("WriteSecure ACL failed: " + ex.Message);
-            }
+            using (StreamWriter w = new StreamWriter(File.Create(path, 4096, FileOptions.None, sec), new UTF8Encoding(false)))
+                w.Write(content);
         }
 
         // ---- Diagnostics ----

@@ -46,6 +46,9 @@ namespace SyraRex.Tests
             Assert.True(republished > (long)entry["issuedAt"]);
 
             Service.Data(new { cmd = "peer-dir-publish-off" });
+            // A service restart's resume of host mode keeps the opt-out.
+            typeof(PipeServer).GetMethod("ResumeFriendlyIPHostIfEnabled", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            Assert.False((bool)Service.Data(new { cmd = "peer-state" })["publicListed"]);
             Thread.Sleep(1100);
             Tick();
             Assert.Equal(republished, (long)Listed("hostId", hostId)["issuedAt"]);
