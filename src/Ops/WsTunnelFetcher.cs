@@ -51,9 +51,8 @@ namespace SyraRex.Ops
         internal static void EnsurePresent(string downloadUrl, string exe, long expectedSize, string expectedSha256)
         {
             if (IsPresent(exe, expectedSize, expectedSha256)) return;
-            // 12288 is the Tls13 flag value, which has no named member in .NET Framework 4.5. This
-            // assignment changes the process-wide setting.
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)12288;
+            // This assignment changes the process-wide setting.
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             string tmp = exe + ".download";
             try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(downloadUrl);
