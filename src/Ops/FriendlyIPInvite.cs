@@ -431,7 +431,7 @@ namespace SyraRex.Ops
             string directoryTopicB64 = ComputeDirectoryTopicB64();
 
             // Derive shared key + build invite proof
-            string pw = string.IsNullOrEmpty(password) ? "hmip-open-host-v1" : password;
+            string pw = string.IsNullOrEmpty(password) ? FriendlyIPIdentity.OpenHostPassword : password;
             // An empty password maps to the same fixed default the host uses for open hosts, so
             // both sides derive the same key.
             byte[] derived = FriendlyIPCrypto.DeriveKey(pw, hostId);
