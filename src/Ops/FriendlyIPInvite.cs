@@ -83,8 +83,8 @@ namespace SyraRex.Ops
                     Log.Write("PeerShare host: cannot start anchor — identity not provisioned");
                     return;
                 }
-                string anchors = FriendlyIPRelays.PickAnchor();
-                if (string.IsNullOrEmpty(anchors))
+                string anchor = FriendlyIPRelays.PickAnchor();
+                if (string.IsNullOrEmpty(anchor))
                 {
                     Log.Write("PeerShare host: no anchor relay available");
                     return;
@@ -95,7 +95,7 @@ namespace SyraRex.Ops
                 _hostAnchor = new PeerShareAnchorChannel(
                     PeerShareAnchorChannel.Role.Host,
                     myIdB64,
-                    anchors,
+                    anchor,
                     null,
                     prev => { FriendlyIPRelays.InvalidateAnchor(); return FriendlyIPRelays.PickAnchor(); });
                 _hostAnchor.OnFrame += HandleHostFrame;
@@ -110,7 +110,7 @@ namespace SyraRex.Ops
                     System.Threading.Tasks.Task.Run(() => RepublishOwnCard(ip));
                 };
                 _hostAnchor.Start();
-                Log.Write("PeerShare host anchor: starting → " + anchors);
+                Log.Write("PeerShare host anchor: starting → " + anchor);
             }
         }
 
@@ -416,9 +416,9 @@ namespace SyraRex.Ops
             Log.Write("PeerShare v2 connect: hostId=" + hostIdHex + " waitMs=" + waitForAcceptMs);
 
             // Pick anchor relay
-            string anchors = FriendlyIPRelays.PickAnchor();
-            if (string.IsNullOrEmpty(anchors)) throw new Exception("no anchor relay available");
-            Log.Write("PeerShare v2 connect: friend anchor = " + anchors);
+            string anchor = FriendlyIPRelays.PickAnchor();
+            if (string.IsNullOrEmpty(anchor)) throw new Exception("no anchor relay available");
+            Log.Write("PeerShare v2 connect: friend anchor = " + anchor);
 
             // Generate ephemeral friend identity, or take the prewarmed anchor's
             PeerShareAnchorChannel warm = TakeWarmFriendAnchor(out byte[] warmSeed);
@@ -504,7 +504,7 @@ namespace SyraRex.Ops
             {
                 warm.OnFrame += frameHandler;
                 anchorChannel = warm;
-                anchors = warm.AnchorIp;
+                anchor = warm.AnchorIp;
             }
             try
             {
@@ -515,16 +515,16 @@ namespace SyraRex.Ops
                     if (attempt > 0)
                     {
                         FriendlyIPRelays.InvalidateAnchor();
-                        anchors = FriendlyIPRelays.PickAnchor();
+                        anchor = FriendlyIPRelays.PickAnchor();
                         // No other anchor is available, so the loop stops and the timeout
                         // exception below is thrown.
-                        if (string.IsNullOrEmpty(anchors)) break;
-                        Log.Write("PeerShare v2 connect: retry friend anchor = " + anchors);
+                        if (string.IsNullOrEmpty(anchor)) break;
+                        Log.Write("PeerShare v2 connect: retry friend anchor = " + anchor);
                     }
                     var ch = new PeerShareAnchorChannel(
                         PeerShareAnchorChannel.Role.Friend,
                         friendIdB64,
-                        anchors,
+                        anchor,
                         directoryTopicB64,
                         null);
                     ch.OnFrame += frameHandler;
@@ -534,7 +534,7 @@ namespace SyraRex.Ops
                     if (ch.IsConnected) { anchorChannel = ch; }
                     else
                     {
-                        Log.Write("PeerShare v2 connect: friend anchor " + anchors + " connect timeout");
+                        Log.Write("PeerShare v2 connect: friend anchor " + anchor + " connect timeout");
                         try { ch.Dispose(); } catch { }
                     }
                 }
@@ -550,8 +550,8 @@ namespace SyraRex.Ops
                     ["friendLabel"] = friendLabel ?? "",
                     ["proof"] = Convert.ToBase64String(proof)
                 };
-                int code = PeerShareRelayHttpClient.InviteV2(anchors, inviteFrame);
-                Log.Write("PeerShare v2 INVITE → " + anchors + " status=" + code);
+                int code = PeerShareRelayHttpClient.InviteV2(anchor, inviteFrame);
+                Log.Write("PeerShare v2 INVITE → " + anchor + " status=" + code);
                 // The anchor returns 404 when no host channel is registered under this host_id.
                 if (code == 404) throw new Exception("host not registered (offline?)");
                 if (code != 200) throw new Exception("INVITE failed status=" + code);
