@@ -210,8 +210,7 @@ namespace SyraRex.Ops
                 ["expires_at"] = now + (6 * 3600),
                 ["capabilities"] = new JArray("v2"),
             };
-            string s2 = card.ToString(Formatting.None);
-            return System.Text.Encoding.UTF8.GetBytes(s2);
+            return Encoding.UTF8.GetBytes(card.ToString(Formatting.None));
         }
 
         /// <summary>

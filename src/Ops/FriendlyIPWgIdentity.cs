@@ -32,8 +32,8 @@ namespace SyraRex.Ops
             lock (_lock)
             {
                 JObject o = Load();
-                string priv = (string)(o != null ? o["hostPriv"] : null);
-                string pub = (string)(o != null ? o["hostPub"] : null);
+                string priv = (string)o?["hostPriv"];
+                string pub = (string)o?["hostPub"];
                 // Both halves must be present; if one is missing, a new pair is generated and the
                 // old values are overwritten.
                 if (!String.IsNullOrEmpty(priv) && !String.IsNullOrEmpty(pub))
