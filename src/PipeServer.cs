@@ -346,11 +346,11 @@ namespace SyraRex
         private static bool IsSignatureValid(string path)
         {
             IntPtr pFileInfo = IntPtr.Zero;
-            IntPtr pValuePtr = IntPtr.Zero;
+            IntPtr pPath = IntPtr.Zero;
             try
             {
-                pValuePtr = Marshal.StringToHGlobalUni(path);
-                var fileInfo = new WINTRUST_FILE_INFO { pcwszFilePath = pValuePtr };
+                pPath = Marshal.StringToHGlobalUni(path);
+                var fileInfo = new WINTRUST_FILE_INFO { pcwszFilePath = pPath };
                 pFileInfo = Marshal.AllocHGlobal(Marshal.SizeOf(fileInfo));
                 Marshal.StructureToPtr(fileInfo, pFileInfo, false);
 
@@ -379,7 +379,7 @@ namespace SyraRex
                     try { Marshal.DestroyStructure(pFileInfo, typeof(WINTRUST_FILE_INFO)); } catch { }
                     Marshal.FreeHGlobal(pFileInfo);
                 }
-                if (pValuePtr != IntPtr.Zero) Marshal.FreeHGlobal(pValuePtr);
+                if (pPath != IntPtr.Zero) Marshal.FreeHGlobal(pPath);
             }
         }
 
@@ -708,20 +708,20 @@ namespace SyraRex
                 case "peer-host-regen-password":
                 {
                     // The generated password is 10 characters.
-                    var stp = FriendlyIPIdentity.Mutate(s => s.Password = FriendlyIPCrypto.GenerateShortPassword(10));
-                    return Ok(new Newtonsoft.Json.Linq.JObject { ["password"] = stp.Password });
+                    var state = FriendlyIPIdentity.Mutate(s => s.Password = FriendlyIPCrypto.GenerateShortPassword(10));
+                    return Ok(new Newtonsoft.Json.Linq.JObject { ["password"] = state.Password });
                 }
 
                 case "peer-host-set-password-protection":
                 {
                     bool pwOn = (bool?)req["enabled"] ?? false;
-                    var spps = FriendlyIPIdentity.Mutate(s => {
+                    var state = FriendlyIPIdentity.Mutate(s => {
                         // The identity is provisioned only when enabling; disabling does not
                         // create one.
                         if (pwOn) FriendlyIPIdentity.EnsureProvisioned(s);
                         s.PasswordProtection = pwOn;
                     });
-                    return Ok(FriendlyIPIdentity.ToPublicJson(spps));
+                    return Ok(FriendlyIPIdentity.ToPublicJson(state));
                 }
 
                 case "peer-host-revoke-friend":
